@@ -380,7 +380,7 @@ internal static class StoryData
 
             // Hashes the original line, not an earlier replacement, so a shared line is judged the
             // same way for each of its linecodes.
-            string nv = match(kv.Key, UeMerge.Crc32(Encoding.UTF8.GetBytes(lines[(int)li])));
+            string nv = match(kv.Key, PzLoc.Crc32(Encoding.UTF8.GetBytes(lines[(int)li])));
             if (nv == null)
             {
                 stale++;
@@ -441,7 +441,7 @@ internal static class StoryData
                 uint tli = recText[(int)tpri];
                 // Item3 is the expected CRC-32 of the primary's original text; a mismatch means
                 // the line changed and the copy is skipped.
-                if (tli >= lines.Count || UeMerge.Crc32(Encoding.UTF8.GetBytes(lines[(int)tli])) != a.Item3)
+                if (tli >= lines.Count || PzLoc.Crc32(Encoding.UTF8.GetBytes(lines[(int)tli])) != a.Item3)
                 {
                     continue;
                 }
