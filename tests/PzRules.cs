@@ -13,6 +13,7 @@ public class PzRules : TempDir {
         Assert.Equal("{\n    \"A\": \"أ\",\n    \"C\": \"ج\",\n    \"D\": \"د\"\n}\n", PzLoc.Merge(en, rows, ref done, ref stale));
         Assert.Equal(2, done);
         Assert.Equal(1, stale);
+        Assert.Equal(0xCBF43926u, PzLoc.Crc32(System.Text.Encoding.ASCII.GetBytes("123456789")));
     }
 
     [Fact]
