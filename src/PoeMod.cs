@@ -1079,15 +1079,15 @@ static internal class PoeMod {
         if (File.Exists(idx)) {
             try {
                 LoadOodleBytes(oodleDll);
-                // Any failure, such as a missing dll or an unparsable index, counts as not ours,
-                // so the current index is left in place.
+                // Any failure, such as a missing dll or an unparsable index, stops the uninstall
+                // before anything is removed, since the index may still need our bundles.
                 ours = IsOurs(target, File.ReadAllBytes(idx));
-            } catch (Exception) {
-                ours = false;
+            } catch (Exception e) {
+                throw new Exception("uninstall: " + e.Message);
             }
         }
-        // These paths leave both sets in every case, even when the early return below keeps the
-        // files on disk.
+        // Once the index is read, these paths leave both sets, even when the early return below
+        // keeps the files on disk.
         Predicate<string> mine = r => r.Equals(IndexRel, StringComparison.OrdinalIgnoreCase) ||
                                       r.StartsWith(@"Bundles2\Obdalix\", StringComparison.OrdinalIgnoreCase);
         rels.RemoveWhere(mine);

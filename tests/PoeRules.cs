@@ -36,6 +36,16 @@ public class PoeRules : TempDir {
     }
 
     [Fact]
+    public void UninstallRemovesNothingWhenTheIndexCannotBeRead() {
+        PoeGame.Standard(At("game"), At("payload"));
+        Run("install");
+        File.WriteAllBytes(At("game/Bundles2/_.index.bin"), new byte[40]);
+        Assert.Equal(1, Run("uninstall"));
+        Assert.True(File.Exists(At("backup/Bundles2/_.index.bin")));
+        Assert.True(File.Exists(At("game/Bundles2/Obdalix/arabic.0.bundle.bin")));
+    }
+
+    [Fact]
     public void CsdThaiBlocksAreFilledOrDroppedAndOtherLanguagesKept() {
         PoeGame.Standard(At("game"), At("payload"));
         PoeGame.Make(At("game"), new Dictionary<string, byte[]> {
