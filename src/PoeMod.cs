@@ -128,12 +128,12 @@ static internal class PoeMod {
             if (dll == null || !File.Exists(dll)) throw new Exception("oodle: dll missing");
             IntPtr h = LoadLibraryW(dll);
             if (h == IntPtr.Zero) throw new Exception("oodle: cannot load dll");
-            IntPtr p1 = GetProcAddress(h, "OodleLZ_Decompress"), p2 = GetProcAddress(h, "OodleLZ_Compress");
-            if (p1 == IntPtr.Zero || p2 == IntPtr.Zero) throw new Exception("oodle: functions missing");
+            IntPtr decAddr = GetProcAddress(h, "OodleLZ_Decompress"), compAddr = GetProcAddress(h, "OodleLZ_Compress");
+            if (decAddr == IntPtr.Zero || compAddr == IntPtr.Zero) throw new Exception("oodle: functions missing");
             // comp is bound before dec, so the flag checked on entry is set only after both
             // delegates exist.
-            comp = (CompFn)Marshal.GetDelegateForFunctionPointer(p2, typeof(CompFn));
-            dec  = (DecFn)Marshal.GetDelegateForFunctionPointer(p1, typeof(DecFn));
+            comp = (CompFn)Marshal.GetDelegateForFunctionPointer(compAddr, typeof(CompFn));
+            dec  = (DecFn)Marshal.GetDelegateForFunctionPointer(decAddr, typeof(DecFn));
         }
     }
 
@@ -402,28 +402,28 @@ static internal class PoeMod {
             using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete)) {
                 byte[] head = new byte[HeadSize];
                 if (fs.Read(head, 0, HeadSize) != HeadSize) throw new Exception("bundle: short " + file);
-                int bl2 = BitConverter.ToInt32(head, 36), blockSize = BitConverter.ToInt32(head, 40);
+                int blocks = BitConverter.ToInt32(head, 36), blockSize = BitConverter.ToInt32(head, 40);
                 // 60 is HeadSize; the bundle file must at least hold the head and the size table.
-                if (bl2 < 0 || blockSize <= 0 || 60L + 4L * bl2 > fs.Length) throw new Exception("bundle: head " + file);
+                if (blocks < 0 || blockSize <= 0 || 60L + 4L * blocks > fs.Length) throw new Exception("bundle: head " + file);
 
-                byte[] headData = new byte[4 * bl2];
+                byte[] headData = new byte[4 * blocks];
                 ReadFull(fs, headData, 0, headData.Length);
 
                 int first = (int)(off / (uint)blockSize);
                 // A zero-size file still maps to one block, so the arithmetic below never sees
                 // last before first.
                 int last = sz == 0 ? first : (int)(((long)(ulong)off + sz - 1) / blockSize);
-                if (last >= bl2) throw new Exception("bundle: range " + file);
+                if (last >= blocks) throw new Exception("bundle: range " + file);
 
-                long lo = 0, size2 = 0;
+                long lo = 0, packed = 0;
                 // lo is the compressed byte count before block first, which gives the seek offset;
-                // size2 is the compressed size of the needed blocks.
+                // packed is the compressed size of the needed blocks.
                 for (int i = 0; i < first; i++) lo += BitConverter.ToUInt32(headData, 4 * i);
-                for (int i = first; i <= last; i++) size2 += BitConverter.ToUInt32(headData, 4 * i);
+                for (int i = first; i <= last; i++) packed += BitConverter.ToUInt32(headData, 4 * i);
                 int hc = last - first + 1;
                 // A self-contained bundle is built in memory from the needed blocks only, so the
                 // normal unpacker can decode it.
-                byte[] sub = new byte[HeadSize + 4 * hc + size2];
+                byte[] sub = new byte[HeadSize + 4 * hc + packed];
 
                 long total = BitConverter.ToUInt32(head, 0);
                 // The head is rewritten so the small bundle claims only the bytes its blocks hold:
@@ -439,8 +439,8 @@ static internal class PoeMod {
 
                 // Compressed data begins after the 60-byte head and the full size table of the
                 // real bundle.
-                fs.Position = 60L + 4L * bl2 + lo;
-                ReadFull(fs, sub, HeadSize + 4 * hc, (int)size2);
+                fs.Position = 60L + 4L * blocks + lo;
+                ReadFull(fs, sub, HeadSize + 4 * hc, (int)packed);
 
                 // The offset is made relative to the first copied block, since the small bundle
                 // starts there.
@@ -473,7 +473,7 @@ static internal class PoeMod {
                 int p = BitConverter.ToInt32(Data, e + 8);
                 int end = p + BitConverter.ToInt32(Data, e + 12);
                 if (p < 0 || end > dir.Length) throw new Exception("index: dir range");
-                bool idx = false;
+                bool baseMode = false;
                 dirs.Clear();
                 // A slice is a run of an int n followed by a zero-terminated UTF-8 string. n == 0
                 // switches between collecting base strings and emitting paths, and entering base
@@ -482,8 +482,8 @@ static internal class PoeMod {
                 while (p < end - 4) {
                     int n = BitConverter.ToInt32(dir, p); p += 4;
                     if (n == 0) {
-                        idx = !idx;
-                        if (idx) dirs.Clear();
+                        baseMode = !baseMode;
+                        if (baseMode) dirs.Clear();
                         continue;
                     }
                     // The string runs to the next zero byte; a missing terminator means the slice
@@ -494,7 +494,7 @@ static internal class PoeMod {
                     p = z + 1;
                     // An n past the known bases leaves the string without a prefix.
                     if (n - 1 < dirs.Count && n - 1 >= 0) s = dirs[n - 1] + s;
-                    if (idx) dirs.Add(s);
+                    if (baseMode) dirs.Add(s);
                     else if (keep(s)) res.Add(s);
                 }
             }
@@ -817,26 +817,26 @@ static internal class PoeMod {
         bool wide = raw.Length >= 2 && raw[0] == 0xFF && raw[1] == 0xFE;
         string txt = Encoding.Unicode.GetString(raw, wide ? 2 : 0, raw.Length - (wide ? 2 : 0));
         string nl = txt.Contains("\r\n") ? "\r\n" : "\n";
-        string[] L = txt.Split(new string[]{nl}, StringSplitOptions.None);
-        List<string> o = new List<string>(L.Length);
-        int i = 0, n = L.Length, done = 0;
+        string[] lines = txt.Split(new string[]{nl}, StringSplitOptions.None);
+        List<string> o = new List<string>(lines.Length);
+        int i = 0, n = lines.Length, done = 0;
         // Lines outside description blocks are copied as they are. A block is a description line,
         // one more line, a count line, then that many text lines, followed by any number of lang
         // blocks built the same way.
         while (i < n) {
-            string t = L[i].Trim();
-            if (t != "description" && !t.StartsWith("description ", StringComparison.Ordinal)) { o.Add(L[i++]); continue; }
+            string t = lines[i].Trim();
+            if (t != "description" && !t.StartsWith("description ", StringComparison.Ordinal)) { o.Add(lines[i++]); continue; }
             // The header line, the next line and the count line must all exist.
             if (i + 2 >= n) throw new Exception("csd: cut description");
-            o.Add(L[i]);
-            o.Add(L[i + 1]);
+            o.Add(lines[i]);
+            o.Add(lines[i + 1]);
             i += 2;
             int cnt;
-            if (!int.TryParse(L[i].Trim(), out cnt) || cnt < 0 || i + cnt >= n && i + cnt > n - 1 + 1) throw new Exception("csd: count");
+            if (!int.TryParse(lines[i].Trim(), out cnt) || cnt < 0 || i + cnt >= n && i + cnt > n - 1 + 1) throw new Exception("csd: count");
             if (i + 1 + cnt > n) throw new Exception("csd: count");
             var d = new List<string>();
             // d holds the count line plus the cnt English lines, so d[0] is the count line.
-            for (int j = 0; j <= cnt; j++) d.Add(L[i + j]);
+            for (int j = 0; j <= cnt; j++) d.Add(lines[i + j]);
             i += 1 + cnt;
             o.AddRange(d);
 
@@ -857,21 +857,21 @@ static internal class PoeMod {
             // Lang blocks are consumed until the first line that is not a lang header; each needs
             // a count line and that many lines after it.
             while (i < n) {
-                Match lg = LangRx.Match(L[i]);
+                Match lg = LangRx.Match(lines[i]);
                 if (!lg.Success) break;
                 int cn;
-                if (i + 1 >= n || !int.TryParse(L[i + 1].Trim(), out cn) || cn < 0 || i + 2 + cn > n) throw new Exception("csd: lang count");
+                if (i + 1 >= n || !int.TryParse(lines[i + 1].Trim(), out cn) || cn < 0 || i + 2 + cn > n) throw new Exception("csd: lang count");
                 if (lg.Groups[1].Value == SlotCsd) {
                     hadThai = true;
                     // with nothing translated the old Thai block is dropped
                     if (nd > 0) {
-                        o.Add(L[i]);
+                        o.Add(lines[i]);
                         o.AddRange(tt);
                     }
                 } else {
                     // Other languages are copied through: the header, the count line and all cn
                     // lines.
-                    for (int j = 0; j <= 1 + cn; j++) o.Add(L[i + j]);
+                    for (int j = 0; j <= 1 + cn; j++) o.Add(lines[i + j]);
                 }
                 i += 2 + cn;
             }
@@ -1002,7 +1002,7 @@ static internal class PoeMod {
         // path bundle; since m starts at the count, a record lies at 4 + 20 * rec.
         byte[] m = new byte[bt.Length - ix.BtabEnd];
         Buffer.BlockCopy(bt, ix.BtabEnd, m, 0, m.Length);
-        var names2 = new MemoryStream();
+        var newNames = new MemoryStream();
         for (int k = 0; k < plan.Count; k++) {
             string name = "Obdalix/arabic." + k;
             var body = new MemoryStream();
@@ -1019,9 +1019,9 @@ static internal class PoeMod {
             byte[] nb = Encoding.UTF8.GetBytes(name);
             // Each name entry is a length, the UTF-8 name and the uncompressed body size, the same
             // form Index reads and skips.
-            names2.Write(BitConverter.GetBytes(nb.Length), 0, 4);
-            names2.Write(nb, 0, nb.Length);
-            names2.Write(BitConverter.GetBytes((uint)body.Length), 0, 4);
+            newNames.Write(BitConverter.GetBytes(nb.Length), 0, 4);
+            newNames.Write(nb, 0, nb.Length);
+            newNames.Write(BitConverter.GetBytes((uint)body.Length), 0, 4);
             string outName = OurDir + @"\arabic." + k + ".bundle.bin";
             // The second argument goes into the head's compressor field and is passed to Oodle as
             // the compressor; bundles use 9 and the index 12.
@@ -1035,7 +1035,7 @@ static internal class PoeMod {
         // modified tail.
         idx.Write(BitConverter.GetBytes(ix.Bundles.Count + plan.Count), 0, 4);
         idx.Write(bt, 4, ix.BtabEnd - 4);
-        names2.Position = 0; names2.CopyTo(idx);
+        newNames.Position = 0; newNames.CopyTo(idx);
         idx.Write(m, 0, m.Length);
         byte[] idxBytes = PackBundle(idx.ToArray(), 12);
 
