@@ -50,19 +50,6 @@ static internal class PoeMod {
     /// </summary>
     const int BundleMax = 48 * 1024 * 1024;
 
-    // GGG marker on every bundle, the rest is a compressed copy of the file
-    //
-    // uint32 uncompressed size
-    // uint32 compressed size
-    // uint32 head size
-    // uint32 compressor
-    // uint32 unknown 1
-    // uint64 uncompressed size again
-    // uint64 compressed size again
-    // uint32 entry count
-    // uint32 chunk size, 262144
-    // uint32 x4 unknown
-    // uint32 x entries, compressed chunk sizes
     static readonly String[] Langs = { "thai","french","german","russian","japanese","korean","spanish","portuguese",
                        "traditional chinese","turkish" };
 
@@ -178,6 +165,20 @@ static internal class PoeMod {
     }
 
     // bundle io
+
+    // GGG marker on every bundle, the rest is a compressed copy of the file
+    //
+    // uint32 uncompressed size
+    // uint32 compressed size
+    // uint32 head size
+    // uint32 compressor
+    // uint32 unknown 1
+    // uint64 uncompressed size again
+    // uint64 compressed size again
+    // uint32 entry count
+    // uint32 chunk size, 262144
+    // uint32 x4 unknown
+    // uint32 x entries, compressed chunk sizes
 
     const int HeadSize = 60;
 
@@ -403,8 +404,8 @@ static internal class PoeMod {
                 byte[] head = new byte[HeadSize];
                 if (fs.Read(head, 0, HeadSize) != HeadSize) throw new Exception("bundle: short " + file);
                 int blocks = BitConverter.ToInt32(head, 36), blockSize = BitConverter.ToInt32(head, 40);
-                // 60 is HeadSize; the bundle file must at least hold the head and the size table.
-                if (blocks < 0 || blockSize <= 0 || 60L + 4L * blocks > fs.Length) throw new Exception("bundle: head " + file);
+                // The bundle file must at least hold the head and the size table.
+                if (blocks < 0 || blockSize <= 0 || HeadSize + 4L * blocks > fs.Length) throw new Exception("bundle: head " + file);
 
                 byte[] headData = new byte[4 * blocks];
                 ReadFull(fs, headData, 0, headData.Length);
@@ -437,9 +438,9 @@ static internal class PoeMod {
                 Buffer.BlockCopy(BitConverter.GetBytes(hc), 0, sub, 36, 4);
                 Buffer.BlockCopy(headData, 4 * first, sub, HeadSize, 4 * hc);
 
-                // Compressed data begins after the 60-byte head and the full size table of the
-                // real bundle.
-                fs.Position = 60L + 4L * blocks + lo;
+                // Compressed data begins after the head and the full size table of the real
+                // bundle.
+                fs.Position = HeadSize + 4L * blocks + lo;
                 ReadFull(fs, sub, HeadSize + 4 * hc, (int)packed);
 
                 // The offset is made relative to the first copied block, since the small bundle
@@ -563,8 +564,8 @@ static internal class PoeMod {
 
     // dat64, the object pool must be untouched, so the new strings are appended behind the variable data
 
-    //D          4 + Rows * RowSize          fixed length part
-    //D           Mark                      variable length part, begins with eight 0xBB
+    //          4 + Rows * RowSize          fixed length part
+    //           Mark                      variable length part, begins with eight 0xBB
     sealed class Dat {
         /// <summary>
         /// D is the whole file: a row count, Rows fixed-size rows, then the variable part whose
@@ -751,7 +752,7 @@ static internal class PoeMod {
                 }
                 // Writing at en.RowSize relies on bas having the same shape as en, which DoTable
                 // ensures or gets by passing en itself.
-                System.Buffer.BlockCopy(BitConverter.GetBytes((ulong)off), 0, o, 4 + r * en.RowSize + c, 8);
+                Buffer.BlockCopy(BitConverter.GetBytes((ulong)off), 0, o, 4 + r * en.RowSize + c, 8);
             }
         nArabic += done;
         byte[] res = new byte[o.Length + appended.Length];
@@ -832,7 +833,7 @@ static internal class PoeMod {
             o.Add(lines[i + 1]);
             i += 2;
             int cnt;
-            if (!int.TryParse(lines[i].Trim(), out cnt) || cnt < 0 || i + cnt >= n && i + cnt > n - 1 + 1) throw new Exception("csd: count");
+            if (!int.TryParse(lines[i].Trim(), out cnt) || cnt < 0) throw new Exception("csd: count");
             if (i + 1 + cnt > n) throw new Exception("csd: count");
             var d = new List<string>();
             // d holds the count line plus the cnt English lines, so d[0] is the count line.
@@ -978,7 +979,7 @@ static internal class PoeMod {
         // before writing anything.
         if (nAr + nCsd == 0) throw new Exception("no text of this game version matches the translation");
 
-        string outBundles = Path.Combine(outDir, PoeMod.OurDir);   // Bundles2\Obdalix
+        string outBundles = Path.Combine(outDir, OurDir);   // Bundles2\Obdalix
         Directory.CreateDirectory(outBundles);
 
         // plan the new bundles first
