@@ -112,8 +112,8 @@ internal static class StoryData
             throw new Exception("storydata: not a uasset");
         }
 
-        int vn = r.I32();
-        if (vn != -4)
+        int legacyVersion = r.I32();
+        if (legacyVersion != -4)
         {
             r.I32();       // ue3 version
         }
@@ -311,7 +311,7 @@ internal static class StoryData
 
         // Only pure ASCII goes out as single-byte text; a Latin-1 character from 128 to 255 read
         // earlier is written back as UTF-16.
-        if (System.Linq.Enumerable.All(s, c => c < 128))
+        if (s.All(c => c < 128))
         {
             byte[] b = Encoding.ASCII.GetBytes(s);
             byte[] r = new byte[4 + b.Length + 1];
@@ -322,10 +322,10 @@ internal static class StoryData
 
         // A one-character string such as "é" gets count -2, then 2 bytes and a 2-byte terminator.
         byte[] w = Encoding.Unicode.GetBytes(s);
-        byte[] out2 = new byte[4 + w.Length + 2];
-        BitConverter.GetBytes(-(w.Length / 2 + 1)).CopyTo(out2, 0);
-        w.CopyTo(out2, 4);
-        return out2;
+        byte[] res = new byte[4 + w.Length + 2];
+        BitConverter.GetBytes(-(w.Length / 2 + 1)).CopyTo(res, 0);
+        w.CopyTo(res, 4);
+        return res;
     }
 
     /// <summary>
@@ -426,7 +426,7 @@ internal static class StoryData
             var textsW = new List<string>(texts);
             // Sorting by the new linecode keeps the appended order the same whatever order the
             // additions arrive in.
-            foreach (var a in System.Linq.Enumerable.OrderBy(adds, x => x.Item2, StringComparer.Ordinal))
+            foreach (var a in adds.OrderBy(x => x.Item2, StringComparer.Ordinal))
             {
                 string primary = a.Item1;
                 string copy = a.Item2;
@@ -471,7 +471,7 @@ internal static class StoryData
             }
 
             var m2 = Table(P2);
-            if (m2.Count != tableW.Count || System.Linq.Enumerable.Any(System.Linq.Enumerable.Range(0, m2.Count), i => m2[i].Key != tableW[i].Key || m2[i].Value != tableW[i].Value))
+            if (m2.Count != tableW.Count || Enumerable.Range(0, m2.Count).Any(i => m2[i].Key != tableW[i].Key || m2[i].Value != tableW[i].Value))
             {
                 throw new Exception("storydata: table differs (copies)");
             }
@@ -494,7 +494,7 @@ internal static class StoryData
         }
 
         var t3 = Table(P3);
-        if (t3.Count != table.Count || System.Linq.Enumerable.Any(System.Linq.Enumerable.Range(0, t3.Count), i => t3[i].Key != table[i].Key || t3[i].Value != table[i].Value))
+        if (t3.Count != table.Count || Enumerable.Range(0, t3.Count).Any(i => t3[i].Key != table[i].Key || t3[i].Value != table[i].Value))
         {
             throw new Exception("storydata: table differs");
         }
@@ -561,7 +561,7 @@ internal static class StoryData
         var sizes = new List<Tuple<int, int>>();
         // Regions are spliced in offset order, copying the untouched bytes between them; shift
         // accumulates how much earlier regions grew or shrank.
-        foreach (var c in System.Linq.Enumerable.OrderBy(ch, x => x.Item1))
+        foreach (var c in ch.OrderBy(x => x.Item1))
         {
             if (c.Item4 >= 0)
             {
@@ -598,13 +598,13 @@ internal static class StoryData
         // ue length minus 4; the first match is raised by shift, and if none matches nothing is
         // changed.
         long totalW = P.Ua.Length + P.Ue.Length - 4;
-        byte[] tb2 = BitConverter.GetBytes(totalW);
+        byte[] totalBytes = BitConverter.GetBytes(totalW);
         for (int i = 0; i + 8 <= P.NameOff; i++)
         {
             bool ok = true;
             for (int b = 0; b < 8 && ok; b++)
             {
-                if (P.Ua[i + b] != tb2[b])
+                if (P.Ua[i + b] != totalBytes[b])
                 {
                     ok = false;
                 }
@@ -665,13 +665,13 @@ internal static class StoryData
         // are moved by shift.
         BitConverter.GetBytes(P.SerialSize + shift).CopyTo(newUa, P.SerialSizePos);
         long total = P.Ua.Length + P.Ue.Length - 4;
-        byte[] tb2 = BitConverter.GetBytes(total);
+        byte[] totalBytes = BitConverter.GetBytes(total);
         for (int i = 0; i + 8 <= P.NameOff; i++)
         {
             bool ok = true;
             for (int b = 0; b < 8 && ok; b++)
             {
-                if (P.Ua[i + b] != tb2[b])
+                if (P.Ua[i + b] != totalBytes[b])
                 {
                     ok = false;
                 }
